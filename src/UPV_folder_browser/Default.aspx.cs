@@ -469,8 +469,6 @@ namespace UPV_folder_browser
                                 NavigateUrl = matcheWebUpvs.First().UpvApiLink,
                                 CssClass = "project-title",
                                 ImageUrl = "includes/img/StreamFromCloud_b.png",
-                                ImageHeight = Unit.Pixel(16),
-                                ImageWidth = Unit.Pixel(16),
                                 BorderWidth = Unit.Pixel(0),
                                 ToolTip = "view in web"
                             };
@@ -494,8 +492,6 @@ namespace UPV_folder_browser
                             NavigateUrl = upvInfo.UpvApiDownloadLink,
                             CssClass = "project-title",
                             ImageUrl = "includes/img/download_black.png",
-                            ImageHeight = Unit.Pixel(16),
-                            ImageWidth = Unit.Pixel(16),
                             BorderWidth = Unit.Pixel(0),
                             ToolTip = "download",
                     };
@@ -613,8 +609,6 @@ namespace UPV_folder_browser
                     NavigateUrl = upvInfo.UpvApiLink,
                     CssClass = "project-title",
                     ImageUrl = "includes/img/StreamFromCloud_b.png",
-                    ImageHeight = Unit.Pixel(16),
-                    ImageWidth = Unit.Pixel(16),
                     BorderWidth = Unit.Pixel(0),
                     ToolTip = "view in web"
                 };

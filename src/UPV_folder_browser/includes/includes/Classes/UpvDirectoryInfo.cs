@@ -12,7 +12,7 @@ namespace UPV_folder_browser.includes.Classes
         public readonly string DisplayName;
         public readonly string ImageLink;
         public readonly DateTime LastModified;
-        public readonly long Size;
+        public readonly double Size;
         public readonly int Level;
 
         public readonly string UpvApiDownloadLink;
@@ -78,8 +78,8 @@ namespace UPV_folder_browser.includes.Classes
                 if (!UpvApiLink.EndsWith("/")) UpvApiLink += "/";
                 if (!ImageLink.EndsWith("/")) ImageLink += "/";
                 DisplayName = currentDir.Name;
-                UpvApiLink += currentDir;
-                ImageLink += currentDir;
+                UpvApiLink += currentDir.Name;
+                ImageLink += currentDir.Name;
             }
             else
             {

@@ -51,6 +51,7 @@ namespace UPV_folder_browser.includes.Classes
                         if (fileString != "Logo-AlveLia.png")
                         {
                             logoInclude = fileString;
+                            break;
                         }
                     }
                 }
