@@ -16,7 +16,7 @@ namespace UPV_folder_browser.Tests
 
         public AzureTests()
         {
-            var data = Path.Combine(Path.GetTempPath(), "upv-azurite-" + Guid.NewGuid().ToString("N"));
+            var data = Site.NewFolder();
             _azurite = Process.Start(new ProcessStartInfo(Path.Combine(Site.Repository, "node_modules", ".bin", "azurite-blob"),
                 "--blobHost 127.0.0.1 --blobPort 10000 --silent --location " + data) { UseShellExecute = false });
             for (var i = 0; i < 100; i++)

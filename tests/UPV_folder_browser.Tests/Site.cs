@@ -10,13 +10,26 @@ namespace UPV_folder_browser.Tests
     // A copy of the web folder with its own appSettings, served in process by Mono's ASP.NET.
     public class Site
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "upv-site-" + Guid.NewGuid().ToString("N"));
+        public readonly string Folder = NewFolder();
 
         public static readonly string Repository = FindRepository(AppDomain.CurrentDomain.BaseDirectory);
 
         private static string FindRepository(string folder)
         {
             return File.Exists(Path.Combine(folder, "package.json")) ? folder : FindRepository(Path.GetDirectoryName(folder.TrimEnd('/')));
+        }
+
+        private static readonly string Temp = Path.Combine(Path.GetTempPath(), "upv-folder-browser-tests");
+
+        static Site()
+        {
+            // each run starts with an empty temp folder
+            if (Directory.Exists(Temp)) Directory.Delete(Temp, true);
+        }
+
+        public static string NewFolder()
+        {
+            return Path.Combine(Temp, Guid.NewGuid().ToString("N"));
         }
 
         public Site(params string[] settings)

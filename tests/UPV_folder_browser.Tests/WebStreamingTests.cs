@@ -11,7 +11,7 @@ namespace UPV_folder_browser.Tests
 
         public WebStreamingTests()
         {
-            var models = Path.Combine(Path.GetTempPath(), "upv-streamed-" + System.Guid.NewGuid().ToString("N"));
+            var models = Site.NewFolder();
             Directory.CreateDirectory(Path.Combine(models, "North", "Unit1", "data"));
             Directory.CreateDirectory(Path.Combine(models, "South", "Unit9", "data"));
             File.WriteAllBytes(Path.Combine(models, "South", "Unit9", "data", "ProjectInfo.bytes"), new byte[2 * 1024 * 1024]);
