@@ -27,11 +27,13 @@ namespace WebStreamingServer
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
+            var root = new DirectoryInfo(folder);
+            baseUrl = baseUrl.TrimEnd('/');
             new Thread(() =>
             {
                 while (true)
                 {
-                    Answer(listener.GetContext(), new DirectoryInfo(folder), baseUrl.TrimEnd('/'));
+                    Answer(listener.GetContext(), root, baseUrl);
                 }
             }) { IsBackground = true }.Start();
             return prefix;
