@@ -27,7 +27,7 @@ namespace UPV_folder_browser
 
         private string _serverBaseFileLocation;
 
-        private static string[] UserLanguages;
+        private string[] UserLanguages;
 
         protected HtmlForm form1;
 
@@ -42,8 +42,8 @@ namespace UPV_folder_browser
         protected void Page_Load(object sender, EventArgs e)
         {
             _serverBaseFileLocation = HttpContext.Current.Server.MapPath(".");
-            _baseUrl = Request.Url.AbsoluteUri;
-            _baseUrl = _baseUrl.Replace("default.aspx", "");
+            _baseUrl = Request.Url.GetLeftPart(UriPartial.Path);
+            _baseUrl = _baseUrl.Substring(0, _baseUrl.LastIndexOf('/') + 1);
 
             UserLanguages = Request.UserLanguages;
         }
@@ -139,14 +139,14 @@ namespace UPV_folder_browser
                     var blobClient = storageAccount.CreateCloudBlobClient();
                     var blobContainer = blobClient.GetContainerReference(blobName);
 
-                    var resultSegment = await blobContainer.ListBlobsSegmentedAsync(null,
-                        continuationToken);
+                    var pfx = (string) null;
+                    var useFlatBlobListing = true;
+                    var resultSegment = await blobContainer.ListBlobsSegmentedAsync(pfx, useFlatBlobListing,
+                        BlobListingDetails.None, null, continuationToken, null, null).ConfigureAwait(false);
                     continuationToken = resultSegment.ContinuationToken;
 
 
-                    var pfx = (string) null;
-                    var useFlatBlobListing = true;
-                    var tmp = blobContainer.ListBlobs(pfx, useFlatBlobListing);
+                    var tmp = resultSegment.Results;
                     foreach (var projFile in tmp.Where(b => b.Uri.Segments.Last().Equals("projectInfo.bytes")))
                     {
                         var projDir = projFile.Parent;
@@ -212,7 +212,7 @@ namespace UPV_folder_browser
                         foreach (var model in models.models)
                         {
                             var uri = new Uri(model.model.path);
-                            var displayName = model.model.path.Replace(uri.Scheme + "://" + uri.Host, "");
+                            var displayName = model.model.path.Replace(uri.GetLeftPart(UriPartial.Authority), "");
                             if (displayName.StartsWith("/"))
                             {
                                 displayName = displayName.Substring(1);
@@ -288,7 +288,7 @@ namespace UPV_folder_browser
                             {
                                 ret.AddRange(upvList);
                             }
-                            
+                            ClearImperonateStatus(context);
                         }
                         catch (Exception)
                         {
@@ -347,7 +347,7 @@ namespace UPV_folder_browser
 
         }
         
-        private static TableRow CreateUpvRow(UpvDirectoryInfo upvInfo, List<UpvDirectoryInfo> allUpvs, List<UpvDirectoryInfo> webUpvs, bool webstreamingIsPreferred)
+        private TableRow CreateUpvRow(UpvDirectoryInfo upvInfo, List<UpvDirectoryInfo> allUpvs, List<UpvDirectoryInfo> webUpvs, bool webstreamingIsPreferred)
         {
             try
             {
@@ -512,7 +512,7 @@ namespace UPV_folder_browser
             }
         }
 
-        private static TableRow CreateUPVRowStreaming(UpvDirectoryInfo upvInfo, List<UpvDirectoryInfo> allUpvs)
+        private TableRow CreateUPVRowStreaming(UpvDirectoryInfo upvInfo, List<UpvDirectoryInfo> allUpvs)
         {
             var row = new TableRow();
             var indent = Helpers.GetIndentFromLevel(upvInfo.Level);
@@ -594,9 +594,17 @@ namespace UPV_folder_browser
                     }
                     else
                     {
-                        var userLanguagePreference = UserLanguages[0];
-                        var df = new System.Globalization.CultureInfo(userLanguagePreference).DateTimeFormat.ShortDatePattern;
-                        lastModified.Text = upvInfo.LastModified.Date.ToString(df);
+                        try
+                        {
+                            var userLanguagePreference = UserLanguages[0];
+                            var df = new System.Globalization.CultureInfo(userLanguagePreference).DateTimeFormat.ShortDatePattern;
+                            lastModified.Text = upvInfo.LastModified.Date.ToString(df);
+                        }
+                        catch (Exception)
+                        {
+                            // unknown culture, keep the default date format
+                            lastModified.Text = upvInfo.LastModified.ToLocalTime().ToShortDateString();
+                        }
                     }
                 }
 

@@ -46,6 +46,11 @@ namespace UPV_folder_browser.Tests
             container.GetBlockBlobReference("Plant/data/projectInfo.bytes").UploadFromByteArray(new byte[1024 * 1024], 0, 1024 * 1024);
             container.GetBlockBlobReference("Plant/data/geometry/part.bytes").UploadFromByteArray(new byte[1024 * 1024 / 2], 0, 1024 * 1024 / 2);
             container.GetBlockBlobReference("Area/Nested/data/projectInfo.bytes").UploadText("x");
+            // empty blobs enough for a second listing segment, flat or not
+            for (var i = 0; i < 5000; i++)
+            {
+                container.GetBlockBlobReference("empty" + i).UploadText("");
+            }
             var site = new Site("AzureConnectString", "UseDevelopmentStorage=true", "AzureContainer", container.Name);
             site.Touch("Local/data/ProjectInfo.bytes");
 

@@ -34,7 +34,7 @@ namespace UPV_folder_browser.Tests
             site.Touch("A/Docs/readme.txt");
             site.Touch("A/Model/data/ProjectInfo.bytes");
 
-            var page = site.Get();
+            var page = site.Get(query: "view=all");
 
             Assert.Contains("class=\"section-titleWithProject\" href=\"upvapi://http://127.0.0.1/B\">B</a>", page);
             Assert.Contains("class=\"project-title\" href=\"upvapi://http://127.0.0.1/B/Sub\">Sub</a>", page);

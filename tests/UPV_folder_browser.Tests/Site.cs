@@ -57,19 +57,19 @@ namespace UPV_folder_browser.Tests
             return file;
         }
 
-        // GET / as a browser with these headers asks for it
-        public string Get(string userAgent = null, string acceptLanguage = null)
+        // GET / (with this query) as a browser with these headers asks for it
+        public string Get(string userAgent = null, string acceptLanguage = null, string query = null)
         {
             var host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", Folder);
-            return host.Get(userAgent, acceptLanguage);
+            return host.Get(userAgent, acceptLanguage, query);
         }
 
         public class Host : MarshalByRefObject
         {
-            public string Get(string userAgent, string acceptLanguage)
+            public string Get(string userAgent, string acceptLanguage, string query)
             {
                 var page = new StringWriter();
-                HttpRuntime.ProcessRequest(new Request(page, userAgent, acceptLanguage));
+                HttpRuntime.ProcessRequest(new Request(page, userAgent, acceptLanguage, query));
                 return page.ToString();
             }
         }
@@ -79,7 +79,7 @@ namespace UPV_folder_browser.Tests
             private readonly string _userAgent;
             private readonly string _acceptLanguage;
 
-            public Request(TextWriter output, string userAgent, string acceptLanguage) : base("default.aspx", null, output)
+            public Request(TextWriter output, string userAgent, string acceptLanguage, string query) : base("default.aspx", query, output)
             {
                 _userAgent = userAgent;
                 _acceptLanguage = acceptLanguage;

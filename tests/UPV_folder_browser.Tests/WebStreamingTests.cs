@@ -19,7 +19,7 @@ namespace UPV_folder_browser.Tests
             free.Start();
             var port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            _url = WebStreamingServer.Program.Start(port, models, "http://streaming.example");
+            _url = WebStreamingServer.Program.Start(port, models, "http://streaming.example:9000");
         }
 
         [Fact]
@@ -28,15 +28,15 @@ namespace UPV_folder_browser.Tests
             var site = new Site("WebStreamingURL", _url + "api/models");
             site.Touch("North/Unit1/data/ProjectInfo.bytes");
 
-            var page = site.Get();
+            var page = site.Get(acceptLanguage: "*");
 
             var main = page.Substring(0, page.IndexOf("id=\"StreamingArea\""));
             var streaming = page.Substring(main.Length);
             Assert.Contains("href=\"upvapi://http://127.0.0.1/North/Unit1\">Unit1</a>", main);
-            Assert.Contains("href=\"" + _url + "api/connect?modelPath=http://streaming.example/North/Unit1\"", main);
+            Assert.Contains("href=\"" + _url + "api/connect?modelPath=http://streaming.example:9000/North/Unit1\"", main);
             Assert.DoesNotContain("Unit1", streaming);
             Assert.Contains("</i>South</td>", streaming);
-            Assert.Contains("href=\"" + _url + "api/connect?modelPath=http://streaming.example/South/Unit9\" target=\"_blank\">Unit9</a>", streaming);
+            Assert.Contains("href=\"" + _url + "api/connect?modelPath=http://streaming.example:9000/South/Unit9\" target=\"_blank\">Unit9</a>", streaming);
             Assert.Contains(">2 MB<", streaming);
         }
 
@@ -47,7 +47,7 @@ namespace UPV_folder_browser.Tests
             Assert.DoesNotContain("id=\"UpvArea\"", site.Get());
 
             site.Touch("North/Unit1/data/ProjectInfo.bytes");
-            Assert.Contains("href=\"" + _url + "api/connect?modelPath=http://streaming.example/North/Unit1\">Unit1</a>", site.Get());
+            Assert.Contains("href=\"" + _url + "api/connect?modelPath=http://streaming.example:9000/North/Unit1\">Unit1</a>", site.Get());
         }
     }
 }

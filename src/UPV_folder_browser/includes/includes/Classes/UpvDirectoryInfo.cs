@@ -26,8 +26,9 @@ namespace UPV_folder_browser.includes.Classes
         
         public UpvDirectoryInfo(Uri url, int level)
         {
-            DisplayName = Path.GetFileName(url.LocalPath);
+            DisplayName = url.LocalPath;
             if (DisplayName.EndsWith("/")) DisplayName = DisplayName.Substring(0, DisplayName.Length-1);
+            DisplayName = Path.GetFileName(DisplayName);
             Level = level;
             Url = url;
             isFolder = true;
