@@ -79,9 +79,9 @@ namespace UPV_folder_browser
             if (useAzure)
             {
                 var azureConnectString = ConfigurationManager.AppSettings["AzureConnectString"];
-                var azureBlobName = ConfigurationManager.AppSettings["AzureContainer"];
+                var azureContainer = ConfigurationManager.AppSettings["AzureContainer"];
 
-                var tasks = GetAzureBlobUpvs(azureConnectString, azureBlobName, upvAuthConfig, upvCommands);
+                var tasks = GetAzureBlobUpvs(azureConnectString, azureContainer, upvAuthConfig, upvCommands);
                 tasks.Wait();
                 upvs = tasks.Result;
             }
@@ -124,7 +124,7 @@ namespace UPV_folder_browser
             return string.Empty;
         }
 
-        private static async Task<List<UpvDirectoryInfo>> GetAzureBlobUpvs(string connectionString, string blobName, string authFile, string upvCommands)
+        private static async Task<List<UpvDirectoryInfo>> GetAzureBlobUpvs(string connectionString, string containerName, string authFile, string upvCommands)
         {
             var ret = new List<UpvDirectoryInfo>();
 
@@ -137,7 +137,7 @@ namespace UPV_folder_browser
                 {
                     //read blob content
                     var blobClient = storageAccount.CreateCloudBlobClient();
-                    var blobContainer = blobClient.GetContainerReference(blobName);
+                    var blobContainer = blobClient.GetContainerReference(containerName);
 
                     var pfx = (string) null;
                     var useFlatBlobListing = true;
