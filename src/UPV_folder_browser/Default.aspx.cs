@@ -139,30 +139,27 @@ namespace UPV_folder_browser
                     var blobClient = storageAccount.CreateCloudBlobClient();
                     var blobContainer = blobClient.GetContainerReference(containerName);
 
-                    var pfx = (string) null;
                     var useFlatBlobListing = true;
-                    var resultSegment = await blobContainer.ListBlobsSegmentedAsync(pfx, useFlatBlobListing,
+                    var resultSegment = await blobContainer.ListBlobsSegmentedAsync(null, useFlatBlobListing,
                         BlobListingDetails.None, null, continuationToken, null, null).ConfigureAwait(false);
                     continuationToken = resultSegment.ContinuationToken;
 
 
-                    var tmp = resultSegment.Results;
-                    foreach (var projFile in tmp.Where(b => b.Uri.Segments.Last().Equals("projectInfo.bytes")))
+                    foreach (var projFile in resultSegment.Results.Where(b => b.Uri.Segments.Last().Equals("projectInfo.bytes")))
                     {
                         var projDir = projFile.Parent;
 
-                        var tmp2 = blobContainer.ListBlobs(projDir.Prefix, useFlatBlobListing);
                         long size = 0;
                         DateTime lastModified = DateTime.MinValue;
-                        foreach (var toSum in tmp2)
+                        foreach (var toSum in blobContainer.ListBlobs(projDir.Prefix, useFlatBlobListing))
                         {
                             try
                             {
-                                var t = toSum as CloudBlockBlob;
-                                size += t.Properties.Length;
+                                var blockBlob = toSum as CloudBlockBlob;
+                                size += blockBlob.Properties.Length;
                                 if (toSum.Uri.Segments.Last().Equals("projectInfo.bytes"))
                                 {
-                                    lastModified = t.Properties.LastModified.Value.DateTime;
+                                    lastModified = blockBlob.Properties.LastModified.Value.DateTime;
                                 }
                             }
                             catch (Exception)
@@ -174,8 +171,7 @@ namespace UPV_folder_browser
                         var url = projFile.Uri.ToString();
                         url = url.Substring(0, url.LastIndexOf('/'));
                         url = url.Substring(0, url.LastIndexOf('/'));
-                        int level = 0;
-                        level = projFile.Uri.PathAndQuery.Split('/').Length - 4;  //turn url into level
+                        var level = projFile.Uri.PathAndQuery.Split('/').Length - 4;  //turn url into level
                         var upv = new UpvDirectoryInfo(new Uri(url), size, lastModified, authFile, level, upvCommands);
                         lock (ret)
                         {
